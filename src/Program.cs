@@ -39,7 +39,7 @@ internal static class Launcher
         catch { }
     }
 
-    static string Edge()
+    static string Browser()
     {
         string[] paths = new string[] {
             Environment.GetFolderPath(Environment.SpecialFolder.ProgramFilesX86) + @"\Microsoft\Edge\Application\msedge.exe",
@@ -112,8 +112,8 @@ internal static class Launcher
                 }
             }
 
-            string edge = Edge();
-            if (edge == null)
+            string browser = Browser();
+            if (browser == null)
             {
                 Process.Start(Url);
                 // Without a browser, the leader keeps the service alive until this box is closed.
@@ -123,7 +123,7 @@ internal static class Launcher
 
             // A separate profile keeps this window apart from the user's normal browser profile.
             string prof = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "DonutSellerBot", "window");
-            ProcessStartInfo wi = new ProcessStartInfo(edge,
+            ProcessStartInfo wi = new ProcessStartInfo(browser,
                 "--app=" + Url + " --user-data-dir=\"" + prof + "\" --window-size=1300,860 --no-first-run --no-default-browser-check --disable-background-mode --disable-features=Translate");
             wi.UseShellExecute = false;
             Process.Start(wi);
@@ -132,7 +132,7 @@ internal static class Launcher
 
             // The leader process lives for the whole session: wait until the window has
             // opened, then until it's closed. Track the window itself, not the process.
-            string exe = Path.GetFileNameWithoutExtension(edge);
+            string exe = Path.GetFileNameWithoutExtension(browser);
             Func<bool> hasWindow = delegate()
             {
                 foreach (Process p in Process.GetProcessesByName(exe))
